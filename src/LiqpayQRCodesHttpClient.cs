@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Security;
+using LiqpayQRCodesPlugin.Properties;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -203,7 +204,7 @@ namespace LiqpayQRCodesPlugin
 		private async Task<string> PostFormAsync(string endpoint, Dictionary<string, string> fields, CancellationToken ct)
 		{
 			// The API token is part of the URL path, not a header.
-			string url = $"{LIQPAYQR_API_URL}/{endpoint}/{LIQPAYQR_API_TOKEN}";
+			string url = $"{Settings.Default.LIQPAYQR_API_URL}/{endpoint}/{LIQPAYQR_API_TOKEN}";
 			string lastError = null;
 
 			for (int attempt = 1; attempt <= HTTP_MAX_ATTEMPTS; attempt++)
@@ -288,7 +289,7 @@ namespace LiqpayQRCodesPlugin
 			if (count == 1 || (count % LOG_EVERY_N_FAILURES) == 0)
 			{
 				PluginContext.Log.Error(
-					$"[LiqpayQR] {endpoint}: не вдалося зв'язатися із сервером {LIQPAYQR_API_URL} " +
+					$"[LiqpayQR] {endpoint}: не вдалося зв'язатися із сервером {Settings.Default.LIQPAYQR_API_URL} " +
 					$"(спроб у запиті: {attempts}, невдач поспіль: {count}). {error}");
 			}
 		}
@@ -485,18 +486,5 @@ namespace LiqpayQRCodesPlugin
 			public bool WriteToJournalOnly    { get; set; }
 		}
 		#endregion
-	}
-
-	public class Receiver
-	{
-		public System.Guid id     { get; set; }
-		public string      name   { get; set; }
-		public string      okpo   { get; set; }
-		public Receiver(System.Guid id, string name, string okpo)
-		{
-			this.id   = id;
-			this.name = name;
-			this.okpo  = okpo;
-		}
 	}
 }

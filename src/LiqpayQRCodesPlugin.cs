@@ -167,7 +167,7 @@ namespace LiqpayQRCodesPlugin
         public void OnThreadNATS()
         {
             var opts = ConnectionFactory.GetDefaultOptions();
-            opts.Url = NATS_SERVER_URL; // Укажите реальный адрес сервера
+            opts.Url = Settings.Default.NATS_SERVER_URL;
 
             // Настройки переподключения
             opts.AllowReconnect = true;
@@ -580,6 +580,9 @@ namespace LiqpayQRCodesPlugin
 
         public void Dispose()
         {
+            while (subscriptions.Count > 0)
+                subscriptions.Pop().Dispose();
+            liqpayQrCodesHttpClient?.Dispose();
         }
     }
 }

@@ -76,6 +76,7 @@ namespace LiqpayQRCodesPlugin
 
         public void Dispose()
         {
+            subscriptions.Dispose();
         }
     }
 }

@@ -30,5 +30,23 @@ namespace LiqpayQRCodesPlugin.Properties {
                 return ((string)(this["ADMIN_PIN_CODE"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("nats://YOUR_NATS_TOKEN@messaging.example:65322")]
+        public string NATS_SERVER_URL {
+            get {
+                return ((string)(this["NATS_SERVER_URL"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://backend.payments.example/api")]
+        public string LIQPAYQR_API_URL {
+            get {
+                return ((string)(this["LIQPAYQR_API_URL"]));
+            }
+        }
     }
 }

@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using FrontHost;
+using LiqpayQRCodesPlugin.Properties;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LiqpayQRCodesPlugin.Tests
+{
+    // Starts the plug-in in the host stand-in, as FrontHost does, and keeps what the host prints.
+    public sealed class Front : TextWriter
+    {
+        private readonly List<string> lines = new List<string>();
+        private readonly StringBuilder line = new StringBuilder();
+
+        // The settings that FrontHost's App.config gives; the test host reads no App.config.
+        static Front()
+        {
+            Settings.Default["NATS_SERVER_URL"] = "nats://liqpayqr-local@127.0.0.1:4222";
+            Settings.Default["LIQPAYQR_API_URL"] = "http://127.0.0.1:18089/api";
+        }
+
+        public Front(Action<Restaurant> change = null)
+        {
+            Restaurant = Restaurant.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "restaurant.json"));
+            // Each plug-in gets its own NATS topic: an unloaded plug-in stays subscribed.
+            Restaurant.TerminalsGroup.Id = Guid.NewGuid();
+            change?.Invoke(Restaurant);
+            Host = new Host(Restaurant, this);
+            Host.Start();
+        }
+
+        public Restaurant Restaurant { get; }
+        public Host Host { get; }
+        public LiqpayQRCodesPlugin Plugin => (LiqpayQRCodesPlugin)Host.Plugin;
+        public override Encoding Encoding => Encoding.UTF8;
+
+        public override void Write(char value)
+        {
+            lock (lines)
+            {
+                if (value == '\n')
+                {
+                    lines.Add(line.ToString().TrimEnd('\r'));
+                    line.Clear();
+                }
+                else
+                    line.Append(value);
+            }
+        }
+
+        public string[] Lines
+        {
+            get { lock (lines) return lines.ToArray(); }
+        }
+
+        // Runs a host command and answers the lines it printed.
+        public string[] Run(string command)
+        {
+            int from = Lines.Length;
+            Host.Execute(command);
+            return Lines.Skip(from).ToArray();
+        }
+
+        public string WaitFor(Func<string, bool> match, int seconds = 30)
+        {
+            var deadline = DateTime.Now.AddSeconds(seconds);
+            do
+            {
+                var found = Lines.FirstOrDefault(match);
+                if (found != null)
+                    return found;
+                Thread.Sleep(100);
+            } while (DateTime.Now < deadline);
+            throw new TimeoutException("Not printed in " + seconds + " s");
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && Host.Plugin != null)
+                Host.Execute("quit");
+        }
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+using System.Linq;
+using Xunit;
+
+namespace LiqpayQRCodesPlugin.Tests
+{
+    public class PluginTests
+    {
+        static readonly Guid Window = new Guid("21000000-0000-0000-0000-000000000001");
+
+        [Theory]
+        [InlineData("uk-UA", "LiqpayQRCodes: код сполучення")]
+        [InlineData("ru-RU", "LiqpayQRCodes: код привязки")]
+        [InlineData("de-DE", "LiqpayQRCodes: pairing code")]
+        public void StartOpensTheAdminSessionAndAddsTheButtonInTheTerminalsLanguage(string culture, string caption)
+        {
+            using (var front = new Front(r => r.Culture = culture))
+            {
+                var session = Assert.Single(front.Host.PersonalSessions);
+                Assert.Equal("89990", session.user.Pin);
+                Assert.Equal("Manager", ((FrontHost.Role)session.role).Name);
+                Assert.Contains("INFO  Персональная смена открыта или уже была открыта.", front.Lines);
+                Assert.Equal(new[] { "1. " + caption }, front.Run("menu"));
+            }
+        }
+
+        [Fact]
+        public void PairingButtonBeforeAnyConfigurationSaysThereIsNoCode()
+        {
+            using (var front = new Front())
+                Assert.Equal(new[] { "[LiqpayQRCodes] Код сполучення ще не отримано від сервера." }, front.Run("press 1"));
+        }
+
+        [Fact]
+        public void GetOrdersByTableIdLogsEachUnpaidOrderOfTheTable()
+        {
+            using (var front = new Front())
+            {
+                int from = front.Lines.Length;
+                front.Plugin.GetOrdersByTableId(Window);
+                Assert.Equal(new[] { "INFO  Order #101, Status: New", "INFO  Order #102, Status: Bill", "INFO  Order #103, Status: New" },
+                    front.Lines.Skip(from).Where(l => l.Contains("Order #")));
+            }
+        }
+
+        [Fact]
+        public void UnloadTakesTheButtonOutOfTheMenu()
+        {
+            var front = new Front();
+            Assert.Single(front.Run("menu"));
+            front.Run("quit");
+            Assert.Empty(front.Run("menu"));
+        }
+    }
+}
