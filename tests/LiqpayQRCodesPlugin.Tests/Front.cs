@@ -59,12 +59,12 @@ namespace LiqpayQRCodesPlugin.Tests
             get { lock (lines) return lines.ToArray(); }
         }
 
-        // Runs a host command and answers the lines it printed.
+        // Runs a host command and answers the lines it printed, log lines left out.
         public string[] Run(string command)
         {
             int from = Lines.Length;
             Host.Execute(command);
-            return Lines.Skip(from).ToArray();
+            return Lines.Skip(from).Where(l => !l.StartsWith("INFO  ") && !l.StartsWith("WARN  ") && !l.StartsWith("ERROR ")).ToArray();
         }
 
         public string WaitFor(Func<string, bool> match, int seconds = 30)
