@@ -13,16 +13,15 @@ using Xunit;
 namespace LiqpayQRCodesPlugin.Tests
 {
     // Starts the plug-in in the host stand-in, as FrontHost does, and keeps what the host prints.
-    public sealed class Front : TextWriter
+    public sealed class Front : IDisposable
     {
-        private readonly List<string> lines = new List<string>();
-        private readonly StringBuilder line = new StringBuilder();
+        public const string ApiPrefix = "http://127.0.0.1:18089/api/";
 
         // The settings that FrontHost's App.config gives; the test host reads no App.config.
         static Front()
         {
             Settings.Default["NATS_SERVER_URL"] = "nats://liqpayqr-local@127.0.0.1:4222";
-            Settings.Default["LIQPAYQR_API_URL"] = "http://127.0.0.1:18089/api";
+            Settings.Default["LIQPAYQR_API_URL"] = ApiPrefix.TrimEnd('/');
         }
 
         public Front(Action<Restaurant> change = null)
@@ -31,13 +30,35 @@ namespace LiqpayQRCodesPlugin.Tests
             // Each plug-in gets its own NATS topic: an unloaded plug-in stays subscribed.
             Restaurant.TerminalsGroup.Id = Guid.NewGuid();
             change?.Invoke(Restaurant);
-            Host = new Host(Restaurant, this);
+            Host = new Host(Restaurant, Log);
             Host.Start();
         }
 
         public Restaurant Restaurant { get; }
         public Host Host { get; }
+        public Output Log { get; } = new Output();
         public LiqpayQRCodesPlugin Plugin => (LiqpayQRCodesPlugin)Host.Plugin;
+
+        // Runs a host command and answers the lines it printed, log lines left out.
+        public string[] Run(string command)
+        {
+            int from = Log.Lines.Length;
+            Host.Execute(command);
+            return Log.Lines.Skip(from).Where(l => !l.StartsWith("INFO  ") && !l.StartsWith("WARN  ") && !l.StartsWith("ERROR ")).ToArray();
+        }
+
+        public void Dispose()
+        {
+            Host.Execute("quit");
+        }
+    }
+
+    // Keeps the lines written to it, from any thread.
+    public sealed class Output : TextWriter
+    {
+        private readonly List<string> lines = new List<string>();
+        private readonly StringBuilder line = new StringBuilder();
+
         public override Encoding Encoding => Encoding.UTF8;
 
         public override void Write(char value)
@@ -59,14 +80,6 @@ namespace LiqpayQRCodesPlugin.Tests
             get { lock (lines) return lines.ToArray(); }
         }
 
-        // Runs a host command and answers the lines it printed, log lines left out.
-        public string[] Run(string command)
-        {
-            int from = Lines.Length;
-            Host.Execute(command);
-            return Lines.Skip(from).Where(l => !l.StartsWith("INFO  ") && !l.StartsWith("WARN  ") && !l.StartsWith("ERROR ")).ToArray();
-        }
-
         public string WaitFor(Func<string, bool> match, int seconds = 30)
         {
             var deadline = DateTime.Now.AddSeconds(seconds);
@@ -78,12 +91,6 @@ namespace LiqpayQRCodesPlugin.Tests
                 Thread.Sleep(100);
             } while (DateTime.Now < deadline);
             throw new TimeoutException("Not printed in " + seconds + " s");
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && Host.Plugin != null)
-                Host.Execute("quit");
         }
     }
 }

@@ -19,7 +19,7 @@ namespace LiqpayQRCodesPlugin.Tests
                 var session = Assert.Single(front.Host.PersonalSessions);
                 Assert.Equal("89990", session.user.Pin);
                 Assert.Equal("Manager", ((FrontHost.Role)session.role).Name);
-                Assert.Contains("INFO  Персональная смена открыта или уже была открыта.", front.Lines);
+                Assert.Contains("INFO  Персональная смена открыта или уже была открыта.", front.Log.Lines);
                 Assert.Equal(new[] { "1. " + caption }, front.Run("menu"));
             }
         }
@@ -36,10 +36,10 @@ namespace LiqpayQRCodesPlugin.Tests
         {
             using (var front = new Front())
             {
-                int from = front.Lines.Length;
+                int from = front.Log.Lines.Length;
                 front.Plugin.GetOrdersByTableId(Window);
                 Assert.Equal(new[] { "INFO  Order #101, Status: New", "INFO  Order #102, Status: Bill", "INFO  Order #103, Status: New" },
-                    front.Lines.Skip(from).Where(l => l.Contains("Order #")));
+                    front.Log.Lines.Skip(from).Where(l => l.Contains("Order #")));
             }
         }
 
@@ -48,7 +48,7 @@ namespace LiqpayQRCodesPlugin.Tests
         {
             var front = new Front();
             Assert.Single(front.Run("menu"));
-            front.Run("quit");
+            front.Dispose();
             Assert.Empty(front.Run("menu"));
         }
     }

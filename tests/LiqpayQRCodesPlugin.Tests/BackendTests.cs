@@ -1,0 +1,113 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
+using System.Threading;
+using FrontHost;
+using LiqpayBackend;
+using Xunit;
+
+namespace LiqpayQRCodesPlugin.Tests
+{
+    public class BackendTests
+    {
+        const string Failure = "ERROR [LiqpayQR] company-configuration: не вдалося зв'язатися із сервером";
+
+        static Backend StartBackend(Output output)
+        {
+            var backend = new Backend(Front.ApiPrefix, "YOUR_API_TOKEN", output);
+            backend.Start();
+            return backend;
+        }
+
+        // Presses the pairing button until the configuration with the code has arrived.
+        static string WaitForCode(Front front)
+        {
+            for (int i = 0; i < 100; i++, Thread.Sleep(100))
+            {
+                var match = Regex.Match(front.Run("press 1").Single(), @"Код сполучення: (\d{6})$");
+                if (match.Success)
+                    return match.Groups[1].Value;
+            }
+            throw new TimeoutException("No pairing code");
+        }
+
+        [Fact]
+        public void PairingShowsTheCodeThenPairedAndSyncsHallsReceiversAndWaiters()
+        {
+            var backendOutput = new Output();
+            using (var backend = StartBackend(backendOutput))
+            using (var front = new Front(r => r.PointsOfSale.AddRange(new[]
+                   {
+                       new PointOfSale { Id = Guid.NewGuid(), Name = "A/B/1" },
+                       new PointOfSale { Id = Guid.NewGuid(), Name = "Bar/12x" }
+                   })))
+            {
+                backend.Execute("peer " + WaitForCode(front));
+                backendOutput.WaitFor(l => l.StartsWith("  waiter"), 40);
+
+                Assert.Equal(new[] { "[LiqpayQRCodes] Термінал сполучено." }, front.Run("press 1"));
+                Assert.Contains("    table Window, code 1, id 21000000-0000-0000-0000-000000000001", backendOutput.Lines);
+                Assert.Contains("    table Garden, code 10, id 21000000-0000-0000-0000-000000000003", backendOutput.Lines);
+                Assert.Equal(new[]
+                {
+                    "  receiver Kitchen, okpo 12345678, id 30000000-0000-0000-0000-000000000001",
+                    "  receiver Bar, okpo 87654321, id 30000000-0000-0000-0000-000000000002",
+                    "  waiter Olena Koval, phone +380501112233"
+                }, backendOutput.Lines.Where(l => l.StartsWith("  receiver") || l.StartsWith("  waiter")));
+                Assert.Equal(new[] { "Kitchen 12345678", "Bar 87654321" }, front.Plugin.ACTUAL_RECEIVERS.Select(r => r.name + " " + r.okpo));
+            }
+        }
+
+        [Fact]
+        public void BackendDownKeepsTheConfigurationAndLogsTheFirstAndEachTwelfthFailure()
+        {
+            using (var front = new Front())
+            {
+                string code;
+                using (StartBackend(new Output()))
+                    code = WaitForCode(front);
+
+                front.Log.WaitFor(l => l.StartsWith(Failure));
+                for (int i = 0; i < 20 && !front.Log.Lines.Any(l => l.Contains("невдач поспіль: 12)")); i++)
+                    front.Plugin.liqpayQrCodesHttpClient.companyConfigurationRequest().Wait();
+
+                Assert.Equal(new[] { "1", "12" }, front.Log.Lines.Where(l => l.StartsWith(Failure))
+                    .Select(l => Regex.Match(l, @"невдач поспіль: (\d+)\)").Groups[1].Value));
+                Assert.Equal(new[] { "[LiqpayQRCodes] Код сполучення: " + code }, front.Run("press 1"));
+
+                using (StartBackend(new Output()))
+                    front.Log.WaitFor(l => l.Contains("company-configuration: зв'язок із сервером відновлено"));
+            }
+        }
+
+        [Theory]
+        [InlineData(500, 2)]
+        [InlineData(403, 1)]
+        public void A5xxAnswerIsRetriedOnceAnd4xxIsNot(int status, int attempts)
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add(Front.ApiPrefix);
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var context = listener.GetContext();
+                        context.Response.StatusCode = status;
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception) when (!listener.IsListening)
+                {
+                }
+            }) { IsBackground = true }.Start();
+            using (listener)
+            using (var front = new Front())
+                Assert.Contains($"(спроб у запиті: {attempts}, невдач поспіль: 1). HTTP {status} ",
+                    front.Log.WaitFor(l => l.StartsWith(Failure)));
+        }
+    }
+}
