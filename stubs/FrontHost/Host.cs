@@ -17,6 +17,7 @@ using Resto.Front.Api.Data.Organization.Sections;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Editors.Stubs;
+using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.UI;
 
 namespace FrontHost
@@ -66,8 +67,9 @@ namespace FrontHost
                         Print("No such button: see menu");
                     break;
                 case "orders":
-                    foreach (var order in Restaurant.Orders)
-                        PrintOrder(order);
+                    lock (Restaurant)
+                        foreach (var order in Restaurant.Orders)
+                            PrintOrder(order);
                     break;
                 case "quit":
                     Plugin.Dispose();
@@ -157,26 +159,177 @@ namespace FrontHost
 
         #region IOperationService: orders and payments
 
-        public IReadOnlyList<IOrder> GetOrders(bool includeRemoved = false, bool includeOnlyNotPaid = false) =>
-            Restaurant.Orders
-                .Where(o => includeRemoved || o.Status != OrderStatus.Deleted)
-                .Where(o => !includeOnlyNotPaid || o.Status == OrderStatus.New || o.Status == OrderStatus.Bill)
-                .ToList();
+        public IReadOnlyList<IOrder> GetOrders(bool includeRemoved = false, bool includeOnlyNotPaid = false)
+        {
+            lock (Restaurant)
+                return Restaurant.Orders
+                    .Where(o => includeRemoved || o.Status != OrderStatus.Deleted)
+                    .Where(o => !includeOnlyNotPaid || o.Status == OrderStatus.New || o.Status == OrderStatus.Bill)
+                    .ToList();
+        }
 
-        public IOrder GetOrderById(Guid orderId) => Restaurant.Orders.SingleOrDefault(o => o.Id == orderId);
+        public IOrder GetOrderById(Guid orderId)
+        {
+            lock (Restaurant)
+                return Restaurant.Orders.SingleOrDefault(o => o.Id == orderId);
+        }
 
-        public IReadOnlyList<IOrder> SplitOrderBetweenCashRegisters(IOrder order, ICredentials credentials) => throw new NotImplementedException();
-        public IEditSession CreateEditSession() => throw new NotImplementedException();
-        public void SubmitChanges(IEditSession editSession, ICredentials credentials) => throw new NotImplementedException();
+        // An order whose items belong to several points of sale becomes one order per point of sale;
+        // the first point of sale's items, and the payments, stay in the order given.
+        public IReadOnlyList<IOrder> SplitOrderBetweenCashRegisters(IOrder order, ICredentials credentials)
+        {
+            lock (Restaurant)
+            {
+                var source = (Order)order;
+                var parts = new List<IOrder> { source };
+                var groups = source.Items.GroupBy(i => i.Product.CookingPlaceType?.PointOfSaleId).ToList();
+                foreach (var group in groups.Skip(1))
+                {
+                    var part = NewOrder(source.Table, source.Waiter, source.Status);
+                    foreach (var item in group)
+                        MoveItem(item, source, part);
+                    Restaurant.Orders.Add(part);
+                    parts.Add(part);
+                }
+                return parts;
+            }
+        }
+
+        private Order NewOrder(Table table, User waiter, OrderStatus status)
+        {
+            var order = new Order { Number = Restaurant.Orders.Max(o => o.Number) + 1, Status = status, OpenTime = DateTime.Now, Table = table };
+            order.TableId = table.Id;
+            order.Waiter = waiter;
+            order.WaiterId = waiter?.Id;
+            return order;
+        }
+
+        // Moves an item with its discounts.
+        private static void MoveItem(OrderItem item, Order source, Order target)
+        {
+            source.Items.Remove(item);
+            target.Items.Add(item);
+            foreach (var discount in source.Discounts.Where(d => d.DiscountSumByOrderItemId.ContainsKey(item.Id)))
+            {
+                target.Discounts.Add(new Discount { Name = discount.Name, DiscountSumByOrderItemId = { [item.Id] = discount.DiscountSumByOrderItemId[item.Id] } });
+                discount.DiscountSumByOrderItemId.Remove(item.Id);
+            }
+        }
+
+        // The changes of an edit session wait for SubmitChanges.
+        private class EditSession : IEditSession
+        {
+            public readonly List<Action> Changes = new List<Action>();
+            private readonly Host host;
+
+            public EditSession(Host host)
+            {
+                this.host = host;
+            }
+
+            private class Guest : IOrderGuestItemStub
+            {
+            }
+
+            public IOrderStub CreateOrder(ITable table)
+            {
+                var order = host.NewOrder((Table)table, null, OrderStatus.New);
+                Changes.Add(() => host.Restaurant.Orders.Add(order));
+                return order;
+            }
+
+            public IOrderGuestItemStub AddOrderGuest(string name, IOrderStub order) => new Guest();
+
+            public void ChangeOrderWaiter(IOrderStub order, IUser waiter) =>
+                Changes.Add(() =>
+                {
+                    ((Order)order).Waiter = (User)waiter;
+                    ((Order)order).WaiterId = waiter?.Id;
+                });
+
+            // The item keeps the amount given; the rest becomes a new item of the same order.
+            public void SplitOrderCookingItem(decimal amount, IOrder order, IOrderCookingItem item) =>
+                Changes.Add(() =>
+                {
+                    var source = (OrderItem)item;
+                    var rest = new OrderItem
+                    {
+                        ProductId = source.ProductId, Product = source.Product, Price = source.Price,
+                        Amount = source.Amount - amount, CommodityMark = source.CommodityMark
+                    };
+                    source.Amount = amount;
+                    var items = ((Order)order).Items;
+                    items.Insert(items.IndexOf(source) + 1, rest);
+                });
+
+            public void MoveOrderItemToAnotherOrder(IOrderCookingItem item, IOrder sourceOrder, IOrderGuestItemStub guest, IOrderStub targetOrder) =>
+                Changes.Add(() => MoveItem((OrderItem)item, (Order)sourceOrder, (Order)targetOrder));
+
+            public void SkipScanningOrderItemMarkingCode(IOrder order, IOrderProductItem item) =>
+                Changes.Add(() => ((OrderItem)item).MarkingCodeScanSkipped = true);
+        }
+
+        public IEditSession CreateEditSession() => new EditSession(this);
+
+        public void SubmitChanges(IEditSession editSession, ICredentials credentials)
+        {
+            lock (Restaurant)
+                foreach (var change in ((EditSession)editSession).Changes)
+                    change();
+        }
+
         public IReadOnlyList<IPaymentType> GetPaymentTypes() => Restaurant.PaymentTypes;
 
         public IPaymentItem AddExternalPaymentItem(decimal sum, bool isProcessed, CardPaymentItemAdditionalData additionalData,
             OrganizationDetailsInfo organizationDetails, IPaymentType paymentType, IOrder order, ICredentials credentials,
-            string comment = null, IUser cashier = null) => throw new NotImplementedException();
+            string comment = null, IUser cashier = null)
+        {
+            lock (Restaurant)
+            {
+                var payment = new Payment
+                {
+                    Type = (PaymentType)paymentType, Sum = sum, AdditionalData = additionalData,
+                    Status = isProcessed ? PaymentStatus.Processed : PaymentStatus.New
+                };
+                ((Order)order).Payments.Add(payment);
+                return payment;
+            }
+        }
 
-        public void UnprocessPayment(IOrder order, IPaymentItem payment, ICredentials credentials, string comment, bool silent) => throw new NotImplementedException();
-        public void DeleteExternalPaymentItem(IPaymentItem payment, IOrder order, ICredentials credentials) => throw new NotImplementedException();
-        public void PayOrder(IOrder order, bool printCheque, ICredentials credentials, IUser cashier = null) => throw new NotImplementedException();
+        public void UnprocessPayment(IOrder order, IPaymentItem payment, ICredentials credentials, string comment, bool silent)
+        {
+            lock (Restaurant)
+                ((Payment)payment).Status = PaymentStatus.New;
+        }
+
+        public void DeleteExternalPaymentItem(IPaymentItem payment, IOrder order, ICredentials credentials)
+        {
+            lock (Restaurant)
+            {
+                if (payment.Status == PaymentStatus.Processed)
+                    throw new PaymentActionFailedException("A processed payment can't be deleted", payment.Id.ToString());
+                ((Order)order).Payments.Remove((Payment)payment);
+            }
+        }
+
+        // Closes an order whose payments cover its ResultSum and whose marked products have a mark
+        // or a skipped scan.
+        public void PayOrder(IOrder order, bool printCheque, ICredentials credentials, IUser cashier = null)
+        {
+            lock (Restaurant)
+            {
+                var paid = (Order)order;
+                var unmarked = paid.Items.FirstOrDefault(i => !i.Deleted && i.Product.IsMarked && i.CommodityMark == null && !i.MarkingCodeScanSkipped);
+                if (unmarked != null)
+                    throw new PaymentActionFailedException("A marked product has no mark", unmarked.Product.Name);
+                decimal sum = paid.Payments.Sum(p => p.Sum);
+                if (sum < paid.ResultSum)
+                    throw new PaymentActionFailedException("Payments don't cover the order", $"{sum} of {paid.ResultSum}");
+                foreach (var payment in paid.Payments)
+                    payment.Status = PaymentStatus.Processed;
+                paid.Status = OrderStatus.Closed;
+            }
+        }
 
         #endregion
     }

@@ -1,5 +1,6 @@
 // Stand-in for the QR-payments backend, which can't be had here: it pairs venues by a 6-digit code
-// and keeps the data they sync, over the HTTP API that the plug-in calls.
+// and keeps the data they sync, over the HTTP API that the plug-in calls, and sends the peered
+// venue's plug-in its bill requests over NATS.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -7,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using NATS.Client;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -19,11 +21,14 @@ namespace LiqpayBackend
         private readonly TextWriter output;
         private readonly Random random = new Random();
         private readonly List<Venue> venues = new List<Venue>();
+        private readonly string natsUrl;
+        private IConnection nats;
 
-        public Backend(string prefix, string token, TextWriter output)
+        public Backend(string prefix, string token, string natsUrl, TextWriter output)
         {
             listener.Prefixes.Add(prefix);
             this.token = token;
+            this.natsUrl = natsUrl;
             this.output = TextWriter.Synchronized(output);
         }
 
@@ -34,12 +39,22 @@ namespace LiqpayBackend
             public bool Peered;
             public int CompanyId;
             public JObject Data;
+            public DateTime PeeredAt;
         }
 
         public void Start()
         {
             listener.Start();
             new Thread(Listen) { IsBackground = true }.Start();
+            var options = ConnectionFactory.GetDefaultOptions();
+            options.Url = natsUrl;
+            nats = new ConnectionFactory().CreateConnection(options);
+            // What the plug-in answers: {type, data}, data being a JSON text.
+            nats.SubscribeAsync("syrve.liqpayqr.response-queue", (sender, args) =>
+            {
+                var message = JObject.Parse(Encoding.UTF8.GetString(args.Message.Data));
+                Print("Response: " + JObject.Parse((string)message["data"]).ToString(Formatting.None));
+            });
         }
 
         private void Listen()
@@ -124,7 +139,7 @@ namespace LiqpayBackend
                 {
                     string code;
                     do
-                        code = random.Next(0, 1000000).ToString("D6");
+                        code = Digits(6);
                     while (venues.Any(v => v.Code == code));
                     venue = new Venue { Ocid = ocid, Code = code, CompanyId = venues.Count + 1 };
                     venues.Add(venue);
@@ -184,13 +199,69 @@ namespace LiqpayBackend
                     else
                     {
                         venue.Peered = true;
+                        venue.PeeredAt = DateTime.Now;
                         Print($"Venue {venue.Ocid} peered");
                     }
                     break;
+                case "bills" when words.Length == 2:
+                    Send(company => new JObject
+                    {
+                        ["action"] = "get_bills",
+                        ["table_id"] = words[1],
+                        ["company_id"] = company,
+                        ["req_id"] = Guid.NewGuid().ToString()
+                    });
+                    break;
+                case "pay" when words.Length == 2:
+                    Send(company => new JObject
+                    {
+                        ["action"] = "pay_bills",
+                        ["bill_id"] = words[1],
+                        ["acquirer_bank"] = "PrivatBank",
+                        ["terminal"] = "S1" + Digits(6),
+                        ["card_mask"] = "4149****" + Digits(4),
+                        ["card_type"] = random.Next(2) == 0 ? "visa" : "mastercard",
+                        ["auth_code"] = Digits(6),
+                        ["rrn"] = Digits(12)
+                    });
+                    break;
+                case "split" when words.Length > 2:
+                    Send(company => new JObject
+                    {
+                        ["action"] = "split_bills",
+                        ["bill_id"] = words[1],
+                        ["items_to_split"] = new JArray(words.Skip(2).Select(w => w.Split(':')).Select(w =>
+                            new JObject { ["item_id"] = w[0], ["cnt"] = int.Parse(w[1]) })),
+                        ["req_id"] = Guid.NewGuid().ToString(),
+                        ["id_company_in_pos"] = company
+                    });
+                    break;
                 default:
-                    Print("Commands: peer CODE, quit");
+                    Print("Commands: peer CODE, bills TABLE_ID, pay BILL_ID, split BILL_ID ITEM_ID:CNT [ITEM_ID:CNT ...], quit");
                     break;
             }
+        }
+
+        // Publishes a request to the topic of the venue peered last.
+        private void Send(Func<string, JObject> request)
+        {
+            Venue venue;
+            lock (venues)
+                venue = venues.Where(v => v.Peered).OrderBy(v => v.PeeredAt).LastOrDefault();
+            if (venue == null)
+            {
+                Print("No venue is peered");
+                return;
+            }
+            var message = request(venue.CompanyId.ToString()).ToString(Formatting.None);
+            nats.Publish("syrve.liqpayqr." + venue.Ocid, Encoding.UTF8.GetBytes(message));
+            Print("Sent: " + message);
+        }
+
+        private string Digits(int count)
+        {
+            lock (random)
+                return string.Concat(Enumerable.Range(0, count).Select(_ => random.Next(10)));
         }
 
         private void Print(string text) => output.WriteLine(text);
@@ -198,6 +269,7 @@ namespace LiqpayBackend
         public void Dispose()
         {
             listener.Close();
+            nats?.Dispose();
         }
     }
 }

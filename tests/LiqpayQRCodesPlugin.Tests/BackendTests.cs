@@ -13,37 +13,18 @@ namespace LiqpayQRCodesPlugin.Tests
     {
         const string Failure = "ERROR [LiqpayQR] company-configuration: не вдалося зв'язатися із сервером";
 
-        static Backend StartBackend(Output output)
-        {
-            var backend = new Backend(Front.ApiPrefix, "YOUR_API_TOKEN", output);
-            backend.Start();
-            return backend;
-        }
-
-        // Presses the pairing button until the configuration with the code has arrived.
-        static string WaitForCode(Front front)
-        {
-            for (int i = 0; i < 100; i++, Thread.Sleep(100))
-            {
-                var match = Regex.Match(front.Run("press 1").Single(), @"Код сполучення: (\d{6})$");
-                if (match.Success)
-                    return match.Groups[1].Value;
-            }
-            throw new TimeoutException("No pairing code");
-        }
-
         [Fact]
         public void PairingShowsTheCodeThenPairedAndSyncsHallsReceiversAndWaiters()
         {
             var backendOutput = new Output();
-            using (var backend = StartBackend(backendOutput))
+            using (var backend = Front.StartBackend(backendOutput))
             using (var front = new Front(r => r.PointsOfSale.AddRange(new[]
                    {
                        new PointOfSale { Id = Guid.NewGuid(), Name = "A/B/1" },
                        new PointOfSale { Id = Guid.NewGuid(), Name = "Bar/12x" }
                    })))
             {
-                backend.Execute("peer " + WaitForCode(front));
+                backend.Execute("peer " + front.WaitForCode());
                 backendOutput.WaitFor(l => l.StartsWith("  waiter"), 40);
 
                 Assert.Equal(new[] { "[LiqpayQRCodes] Термінал сполучено." }, front.Run("press 1"));
@@ -65,8 +46,8 @@ namespace LiqpayQRCodesPlugin.Tests
             using (var front = new Front())
             {
                 string code;
-                using (StartBackend(new Output()))
-                    code = WaitForCode(front);
+                using (Front.StartBackend(new Output()))
+                    code = front.WaitForCode();
 
                 front.Log.WaitFor(l => l.StartsWith(Failure));
                 for (int i = 0; i < 20 && !front.Log.Lines.Any(l => l.Contains("невдач поспіль: 12)")); i++)
@@ -76,7 +57,7 @@ namespace LiqpayQRCodesPlugin.Tests
                     .Select(l => Regex.Match(l, @"невдач поспіль: (\d+)\)").Groups[1].Value));
                 Assert.Equal(new[] { "[LiqpayQRCodes] Код сполучення: " + code }, front.Run("press 1"));
 
-                using (StartBackend(new Output()))
+                using (Front.StartBackend(new Output()))
                     front.Log.WaitFor(l => l.Contains("company-configuration: зв'язок із сервером відновлено"));
             }
         }

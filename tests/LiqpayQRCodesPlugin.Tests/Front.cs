@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using FrontHost;
+using LiqpayBackend;
 using LiqpayQRCodesPlugin.Properties;
 using Xunit;
 
@@ -17,11 +21,38 @@ namespace LiqpayQRCodesPlugin.Tests
     {
         public const string ApiPrefix = "http://127.0.0.1:18089/api/";
 
+        public const string NatsUrl = "nats://liqpayqr-local@127.0.0.1:4222";
+
         // The settings that FrontHost's App.config gives; the test host reads no App.config.
         static Front()
         {
-            Settings.Default["NATS_SERVER_URL"] = "nats://liqpayqr-local@127.0.0.1:4222";
+            Settings.Default["NATS_SERVER_URL"] = NatsUrl;
             Settings.Default["LIQPAYQR_API_URL"] = ApiPrefix.TrimEnd('/');
+            StartNatsServer();
+        }
+
+        // Starts nats-server unless one listens; a shell ends it with the test process.
+        private static void StartNatsServer()
+        {
+            if (NatsListens())
+                return;
+            Process.Start(new ProcessStartInfo("/bin/sh", "-c \"PATH=$PATH:/usr/sbin; nats-server -a 127.0.0.1 -p 4222 --auth liqpayqr-local & " +
+                $"while kill -0 {Process.GetCurrentProcess().Id} 2>/dev/null; do sleep 1; done; kill $!\"") { UseShellExecute = false });
+            for (int i = 0; i < 100 && !NatsListens(); i++)
+                Thread.Sleep(100);
+        }
+
+        private static bool NatsListens()
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", 4222))
+                    return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         public Front(Action<Restaurant> change = null)
@@ -45,6 +76,25 @@ namespace LiqpayQRCodesPlugin.Tests
             int from = Log.Lines.Length;
             Host.Execute(command);
             return Log.Lines.Skip(from).Where(l => !l.StartsWith("INFO  ") && !l.StartsWith("WARN  ") && !l.StartsWith("ERROR ")).ToArray();
+        }
+
+        public static Backend StartBackend(Output output)
+        {
+            var backend = new Backend(ApiPrefix, "YOUR_API_TOKEN", NatsUrl, output);
+            backend.Start();
+            return backend;
+        }
+
+        // Presses the pairing button until the configuration with the code has arrived.
+        public string WaitForCode()
+        {
+            for (int i = 0; i < 100; i++, Thread.Sleep(100))
+            {
+                var match = Regex.Match(Run("press 1").Single(), @"Код сполучення: (\d{6})$");
+                if (match.Success)
+                    return match.Groups[1].Value;
+            }
+            throw new TimeoutException("No pairing code");
         }
 
         public void Dispose()
