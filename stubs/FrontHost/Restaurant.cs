@@ -41,7 +41,7 @@ namespace FrontHost
         }
 
         // Resolves the ids that an order holds into the objects they name.
-        public void Link(Order order)
+        private void Link(Order order)
         {
             order.Table = Tables.Single(t => t.Id == order.TableId);
             order.Waiter = Users.SingleOrDefault(u => u.Id == order.WaiterId);
