@@ -268,6 +268,7 @@ namespace LiqpayBackend
 
         public void Dispose()
         {
+            listener.Stop();
             listener.Close();
             nats?.Dispose();
         }
