@@ -76,6 +76,7 @@ namespace LiqpayQRCodesPlugin
 
         private Thread threadInterval;
         private Thread threadSyncInterval;
+        private readonly ManualResetEvent stopped = new ManualResetEvent(false);
 
         public bool peered = false;
         public string peeringCode = null;
@@ -106,10 +107,9 @@ namespace LiqpayQRCodesPlugin
 
         public void OnThreadInterval()
         {
-            while (true)
+            // Waits first because the constructor has already sent one request.
+            while (!stopped.WaitOne(LIQPAYQR_CHECK_INTERVAL * 1000))
             {
-                // Sleeps first because the constructor has already sent one request.
-                Thread.Sleep(LIQPAYQR_CHECK_INTERVAL * 1000);
                 companyConfigurationRequest();
             }
         }
@@ -118,11 +118,11 @@ namespace LiqpayQRCodesPlugin
         {
             // The initial delay gives the first configuration response time to set Peered; until
             // then every sync returns early.
-            Thread.Sleep(5000);
-            while (true)
+            stopped.WaitOne(5000);
+            while (!stopped.WaitOne(0))
             {                
                 companyDataSync();
-                Thread.Sleep(LIQPAYQR_SYNC_INTERVAL * 1000);
+                stopped.WaitOne(LIQPAYQR_SYNC_INTERVAL * 1000);
             }
         }
 
@@ -133,14 +133,15 @@ namespace LiqpayQRCodesPlugin
 
             try
             {
-                var httpClient = new HttpClient();
+                using var httpClient = new HttpClient();
                 var content = new FormUrlEncodedContent(parameters);
                 var response = await httpClient.PostAsync(url, content);
                 string responseString = await response.Content.ReadAsStringAsync();
+                response.EnsureSuccessStatusCode();
 
-                // On a failed request this assignment is skipped, so the previous configuration
-                // stays in use.
-                companyConfiguration = JsonConvert.DeserializeObject<CompanyConfigurationResponse>(responseString);
+                // On a failed request or an empty answer this assignment is skipped, so the previous
+                // configuration stays in use.
+                companyConfiguration = JsonConvert.DeserializeObject<CompanyConfigurationResponse>(responseString) ?? companyConfiguration;
             }
             catch (Exception)
             {
@@ -158,7 +159,7 @@ namespace LiqpayQRCodesPlugin
 
             try
             {
-                var httpClient = new HttpClient();
+                using var httpClient = new HttpClient();
                 var content = new FormUrlEncodedContent(parameters);
                 var response = await httpClient.PostAsync(url, content);
                 string responseString = await response.Content.ReadAsStringAsync();
@@ -230,9 +231,9 @@ namespace LiqpayQRCodesPlugin
                     var okpo = nameParts[1].Trim();
                     log += "\t- name=" + name + ", okpo=" + okpo + "\n";
 
-                    // All() is true on an empty string, so "Bar/" passes with an empty okpo.
+                    // All() is true on an empty string, so "Bar/" is refused by the length check.
                     // char.IsDigit also accepts non-ASCII Unicode digits.
-                    var isDigitalString = okpo.All(char.IsDigit);
+                    var isDigitalString = okpo.Length > 0 && okpo.All(char.IsDigit);
                     if (!isDigitalString) { 
                         log += "\t- okpo is NOT digital. Skipped.\n";
                         if (synchronizedAtLeastOnce == false) PluginContext.Log.Info(log);
@@ -271,6 +272,7 @@ namespace LiqpayQRCodesPlugin
 
         public void Dispose()
         {
+            stopped.Set();
         }
     }
 }

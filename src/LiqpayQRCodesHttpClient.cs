@@ -372,7 +372,7 @@ namespace LiqpayQRCodesPlugin
 			}
 
 			// A point of sale becomes a receiver only if its name splits on '/' into exactly two
-			// parts and the trimmed second part is all digits. For example, "Cafe / 12345678"
+			// parts and the trimmed second part is one or more digits. For example, "Cafe / 12345678"
 			// gives name "Cafe" and okpo "12345678". A name with no slash or with two slashes is
 			// skipped.
 			var actualReceivers = (pointsOfSale ?? Enumerable.Empty<Resto.Front.Api.Data.Organization.IPointOfSale>()).SelectMany(pos =>
@@ -390,7 +390,7 @@ namespace LiqpayQRCodesPlugin
 				string s_okpo = parts[1].Trim();
 
 				logOutput += $"\t- name={s_name}, okpo={s_okpo}\n";
-				if (s_okpo.Count(char.IsDigit) != s_okpo.Length)
+				if (s_okpo.Length == 0 || s_okpo.Count(char.IsDigit) != s_okpo.Length)
 				{
 					logOutput += "\t- okpo is NOT digital. Skipped.\n";
 					if (logDetails) PluginContext.Log.Info(logOutput);

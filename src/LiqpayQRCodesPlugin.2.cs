@@ -43,6 +43,7 @@ namespace LiqpayQRCodesPlugin
         private ConnectionFactory natsConnectionFactory = new ConnectionFactory();
         private IConnection natsConnection;
         private readonly AutoResetEvent keepAliveEvent = new AutoResetEvent(false);
+        private volatile bool disposed;
 
         public RenviNo.SyrvePOS.SmartGuardPlugin.TranslationService l10n;
         public LiqpayQRCodesHttpClient liqpayQrCodesHttpClient;
@@ -176,7 +177,7 @@ namespace LiqpayQRCodesPlugin
         public void OnThreadNATS()
         {
             Options opts = ConnectionFactory.GetDefaultOptions(null);
-            opts.Url = NATS_SERVER_URL;
+            opts.Url = Settings.Default.NATS_SERVER_URL;
 
             opts.AllowReconnect = true; // Автоматичне з'єднання
             opts.MaxReconnect = Options.ReconnectForever;  // Безлімітне перепідключення
@@ -184,7 +185,7 @@ namespace LiqpayQRCodesPlugin
             opts.PingInterval = 5000;  // Перевіряти зв'язок кожні 5 секунд
             opts.Timeout = 2000;       // Таймаут підключення
 
-            while (true)
+            while (!disposed)
             {
                 try
                 {
@@ -542,6 +543,7 @@ public object GetBillsByTableId(Guid tableId, string companyId, string reqId)
                 Resto.Front.Api.PluginContext.Log.Error(
                     $"Неможливо додати платіж до замовлення {order.Id}: {ex.Message}. Деталі: {ex.Details}"
                 );
+                return false;
             }
             catch (Exception ex)
             {
@@ -598,11 +600,12 @@ public object GetBillsByTableId(Guid tableId, string companyId, string reqId)
                         PluginContext.Log.Warn($"Item {itemId} not found in order {billId}");
                         continue;
                     }
+                    IOrderCookingItemStub itemToMove = item;
                     if (cnt < (int)item.Amount)
                     {
-                        editSession.SplitOrderCookingItem(cnt, sourceOrder, item);
+                        itemToMove = editSession.SplitOrderCookingItem(cnt, sourceOrder, item);
                     }
-                    editSession.MoveOrderItemToAnotherOrder(item, sourceOrder, guest, newOrder);
+                    editSession.MoveOrderItemToAnotherOrder(itemToMove, sourceOrder, guest, newOrder);
                 }
 
                 PluginContext.Operations.SubmitChanges(editSession, credentials);
@@ -654,7 +657,13 @@ public object GetBillsByTableId(Guid tableId, string companyId, string reqId)
 
         public void Dispose()
             {
-
+                while (subscriptions.Count > 0)
+                    subscriptions.Pop().Dispose();
+                liqpayQrCodesHttpClient?.Dispose();
+                disposed = true;
+                keepAliveEvent.Set();
+                natsThread?.Join();
+                natsConnection?.Dispose();
             }
 
 

@@ -47,6 +47,7 @@ namespace LiqpayQRCodesPlugin
         private ConnectionFactory natsConnectionFactory = new ConnectionFactory();
         private IConnection natsConnection;
         private readonly AutoResetEvent keepAliveEvent = new AutoResetEvent(false);
+        private volatile bool disposed;
 
         public TranslationService l10n;
 
@@ -176,7 +177,7 @@ namespace LiqpayQRCodesPlugin
             opts.PingInterval = 5000; // Интервал проверки соединения
             opts.Timeout = 2000; // Таймаут ожидания ответа от сервера
 
-            while (true) // Внешний цикл для полного переподключения
+            while (!disposed) // Внешний цикл для полного переподключения
             {
                 try
                 {
@@ -390,7 +391,7 @@ namespace LiqpayQRCodesPlugin
                 var creds = PluginContext.Operations.AuthenticateByPin(Settings.Default.ADMIN_PIN_CODE);
 
                 // Маркировка кизов
-                foreach (IOrderProductItem item in order.Items)
+                foreach (var item in order.Items.OfType<IOrderProductItem>())
                 {
                     if (item.CommodityMark == null && item.Product.OuterEconomicActivityNomenclatureCode != null &&
                         item.Product.OuterEconomicActivityNomenclatureCode.IsMarked)
@@ -483,6 +484,7 @@ namespace LiqpayQRCodesPlugin
             catch (PaymentActionFailedException ex)
             {
                 PluginContext.Log.Error($"Неможливо додати платіж до замовлення {order.Id}: {ex.Message}. Деталі: {ex.Details}");
+                return false;
             }
             catch (Exception ex)
             {
@@ -530,14 +532,15 @@ namespace LiqpayQRCodesPlugin
                     }
 
                     // 5.1. Если количество к переносу меньше текущего количества, разделяем позицию
+                    IOrderCookingItemStub itemToMove = sourceItem;
                     if (cnt < (int)sourceItem.Amount)
                     {
-                        editSession.SplitOrderCookingItem(cnt,
+                        itemToMove = editSession.SplitOrderCookingItem(cnt,
                             sourceOrder, sourceItem);
                     }
 
-                    // 5.2. Переносим позицию в новый заказ
-                    editSession.MoveOrderItemToAnotherOrder(sourceItem, sourceOrder, newOrderGuest, newOrder);
+                    // 5.2. Переносим позицию (или отделённую часть) в новый заказ
+                    editSession.MoveOrderItemToAnotherOrder(itemToMove, sourceOrder, newOrderGuest, newOrder);
                 }
 
                 // 6. Сохраняем изменения (это создаст новый заказ и обновит исходный)
@@ -583,6 +586,10 @@ namespace LiqpayQRCodesPlugin
             while (subscriptions.Count > 0)
                 subscriptions.Pop().Dispose();
             liqpayQrCodesHttpClient?.Dispose();
+            disposed = true;
+            keepAliveEvent.Set();
+            natsThread?.Join();
+            natsConnection?.Dispose();
         }
     }
 }

@@ -53,7 +53,7 @@ namespace LiqpayQRCodesPlugin
             }
 
             //Выполняем программную авторизацию на ПОС-терминале под привилегированным пользователем по PIN-коду
-            Resto.Front.Api.Data.Security.ICredentials credentialsUser = PluginContext.Operations.AuthenticateByPin("89990");
+            Resto.Front.Api.Data.Security.ICredentials credentialsUser = PluginContext.Operations.AuthenticateByPin(Settings.Default.ADMIN_PIN_CODE);
 
             // Выбираем тип оплаты по его имени
             Resto.Front.Api.Data.Payments.IPaymentType paymentType = PluginContext.Operations

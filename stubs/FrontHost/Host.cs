@@ -247,22 +247,25 @@ namespace FrontHost
                     ((Order)order).WaiterId = waiter?.Id;
                 });
 
-            // The item keeps the amount given; the rest becomes a new item of the same order.
-            public void SplitOrderCookingItem(decimal amount, IOrder order, IOrderCookingItem item) =>
+            // Answers a new item of the same order with the amount given; the item keeps the rest.
+            public IOrderCookingItemStub SplitOrderCookingItem(decimal amount, IOrder order, IOrderCookingItem item)
+            {
+                var source = (OrderItem)item;
+                var part = new OrderItem
+                {
+                    ProductId = source.ProductId, Product = source.Product, Price = source.Price,
+                    Amount = amount, CommodityMark = source.CommodityMark
+                };
                 Changes.Add(() =>
                 {
-                    var source = (OrderItem)item;
-                    var rest = new OrderItem
-                    {
-                        ProductId = source.ProductId, Product = source.Product, Price = source.Price,
-                        Amount = source.Amount - amount, CommodityMark = source.CommodityMark
-                    };
-                    source.Amount = amount;
+                    source.Amount -= amount;
                     var items = ((Order)order).Items;
-                    items.Insert(items.IndexOf(source) + 1, rest);
+                    items.Insert(items.IndexOf(source) + 1, part);
                 });
+                return part;
+            }
 
-            public void MoveOrderItemToAnotherOrder(IOrderCookingItem item, IOrder sourceOrder, IOrderGuestItemStub guest, IOrderStub targetOrder) =>
+            public void MoveOrderItemToAnotherOrder(IOrderCookingItemStub item, IOrder sourceOrder, IOrderGuestItemStub guest, IOrderStub targetOrder) =>
                 Changes.Add(() => MoveItem((OrderItem)item, (Order)sourceOrder, (Order)targetOrder));
 
             public void SkipScanningOrderItemMarkingCode(IOrder order, IOrderProductItem item) =>

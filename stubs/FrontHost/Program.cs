@@ -16,7 +16,7 @@ namespace FrontHost
             while ((line = Console.ReadLine()) != null && host.Execute(line))
             {
             }
-            // The plug-in's NATS thread never ends by itself.
+            // At the end of input the plug-in is not unloaded, and its NATS thread goes on.
             Environment.Exit(0);
         }
     }

@@ -118,7 +118,7 @@ namespace Resto.Front.Api.Data.Orders
         decimal ResultSum { get; }
     }
 
-    public interface IOrderCookingItem
+    public interface IOrderCookingItem : Editors.Stubs.IOrderCookingItemStub
     {
         Guid Id { get; }
         decimal Amount { get; }
@@ -205,13 +205,17 @@ namespace Resto.Front.Api.Editors.Stubs
     {
     }
 
+    public interface IOrderCookingItemStub
+    {
+    }
+
     public interface IEditSession
     {
         IOrderStub CreateOrder(ITable table);
         IOrderGuestItemStub AddOrderGuest(string name, IOrderStub order);
         void ChangeOrderWaiter(IOrderStub order, IUser waiter);
-        void SplitOrderCookingItem(decimal amount, IOrder order, IOrderCookingItem item);
-        void MoveOrderItemToAnotherOrder(IOrderCookingItem item, IOrder sourceOrder, IOrderGuestItemStub guest, IOrderStub targetOrder);
+        IOrderCookingItemStub SplitOrderCookingItem(decimal amount, IOrder order, IOrderCookingItem item);
+        void MoveOrderItemToAnotherOrder(IOrderCookingItemStub item, IOrder sourceOrder, IOrderGuestItemStub guest, IOrderStub targetOrder);
         void SkipScanningOrderItemMarkingCode(IOrder order, IOrderProductItem item);
     }
 }

@@ -58,7 +58,7 @@ namespace LiqpayQRCodesPlugin.Tests
         public Front(Action<Restaurant> change = null)
         {
             Restaurant = Restaurant.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "restaurant.json"));
-            // Each plug-in gets its own NATS topic: an unloaded plug-in stays subscribed.
+            // Each plug-in gets its own NATS topic.
             Restaurant.TerminalsGroup.Id = Guid.NewGuid();
             change?.Invoke(Restaurant);
             Host = new Host(Restaurant, Log);

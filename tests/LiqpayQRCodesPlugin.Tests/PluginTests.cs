@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using System.Text;
+using System.Threading;
+using NATS.Client;
 using Xunit;
 
 namespace LiqpayQRCodesPlugin.Tests
@@ -44,12 +47,23 @@ namespace LiqpayQRCodesPlugin.Tests
         }
 
         [Fact]
-        public void UnloadTakesTheButtonOutOfTheMenu()
+        public void UnloadTakesTheButtonOutOfTheMenuAndLeavesTheNatsTopic()
         {
             var front = new Front();
             Assert.Single(front.Run("menu"));
+            front.Log.WaitFor(l => l == "INFO  NATS подключён и подписка активна.");
+            string topic = "syrve.liqpayqr." + front.Plugin.liqpayQrCodesHttpClient.composeOCID();
             front.Dispose();
             Assert.Empty(front.Run("menu"));
+
+            using (var nats = new ConnectionFactory().CreateConnection(Front.NatsUrl))
+            using (var subscription = nats.SubscribeSync(topic))
+            {
+                nats.Publish(topic, Encoding.UTF8.GetBytes("{\"action\":\"none\"}"));
+                subscription.NextMessage(5000);
+            }
+            Thread.Sleep(500);
+            Assert.DoesNotContain(front.Log.Lines, l => l.StartsWith("INFO  Получено сообщение"));
         }
     }
 }
