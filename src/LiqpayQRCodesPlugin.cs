@@ -357,7 +357,7 @@ namespace LiqpayQRCodesPlugin
 
             string natsJson = JsonConvert.SerializeObject(natsObject);
             byte[] dataNATS = System.Text.Encoding.UTF8.GetBytes(natsJson);
-            natsConnection.Publish("syrve.liqpayqr.response-queue", dataNATS);
+            natsConnection.Publish(NATS_TOPIC_PREFIX + "." + NATS_COMMON_TOPIC, dataNATS);
             return JsonConvert.SerializeObject(billsAvailableObject, Formatting.Indented);
         }
 
@@ -570,7 +570,7 @@ namespace LiqpayQRCodesPlugin
 
                 string natsJson = JsonConvert.SerializeObject(natsObject);
                 byte[] dataNATS = System.Text.Encoding.UTF8.GetBytes(natsJson);
-                natsConnection.Publish("syrve.liqpayqr.response-queue", dataNATS);
+                natsConnection.Publish(NATS_TOPIC_PREFIX + "." + NATS_COMMON_TOPIC, dataNATS);
             }
             catch (Exception ex)
             {

@@ -30,7 +30,7 @@ namespace LiqpayQRCodesPlugin
                 PluginContext.Operations.AddButtonToPluginsMenu(
                         plugin.l10n.GetString(
                             "btn-pairing-code",
-                            TranslationService.Args("plugin", "LiqpayQRCodes")
+                            TranslationService.Args("plugin", LiqpayQRCodesPlugin.PLUGIN_NAME)
                         ),
                     x =>
                     {
@@ -65,7 +65,7 @@ namespace LiqpayQRCodesPlugin
                         // The popup is shown through the first element of the callback argument,
                         // with a fixed title.
                         x.Item1.ShowOkPopup(
-                            "LiqpayQRCodes",
+                            LiqpayQRCodesPlugin.PLUGIN_NAME,
                             msg
                         );
                     }
