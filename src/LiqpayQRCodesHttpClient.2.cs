@@ -56,7 +56,7 @@ namespace LiqpayQRCodesPlugin
             public bool Enabled { get; set; } = true;
 
             [JsonProperty("approve_timeout")]
-            public bool AppropveTimeout { get; set; }
+            public bool ApproveTimeout { get; set; }
 
             [JsonProperty("write_to_journal_only")]
             public bool WriteToJournalOnly { get; set; }

@@ -474,7 +474,7 @@ namespace LiqpayQRCodesPlugin
 			/// </summary>
 			public bool Enabled               { get; set; } = true;
 			[JsonProperty("approve_timeout")]
-			public bool AppropveTimeout       { get; set; }
+			public bool ApproveTimeout        { get; set; }
 			[JsonProperty("write_to_journal_only")]
 			public bool WriteToJournalOnly    { get; set; }
 		}

@@ -69,7 +69,6 @@ namespace LiqpayQRCodesPlugin
             // Получаем главный терминал
             TERMINAL = PluginContext.Operations.GetHostTerminal();
             TERMINALS_GROUP = PluginContext.Operations.GetHostTerminalsGroup();
-            var points = PluginContext.Operations.GetTerminalsGroupPointsOfSale(TERMINALS_GROUP);
             EnsurePersonalSessionOpen(Settings.Default.ADMIN_PIN_CODE);
             setupLocalization();
 
@@ -195,18 +194,18 @@ namespace LiqpayQRCodesPlugin
                         {
                             string receivedData = System.Text.Encoding.UTF8.GetString(msgArgs.Message.Data);
                             PluginContext.Log.Info("Получено сообщение: " + receivedData);
-                            dynamic dataTemp = JsonConvert.DeserializeObject(receivedData);
+                            dynamic message = JsonConvert.DeserializeObject(receivedData);
 
-                            switch (dataTemp.action.ToString())
+                            switch (message.action.ToString())
                             {
                                 case "get_bills":
-                                    GetBillsByTableId(tableId: new Guid(dataTemp.table_id.ToString()), companyId: dataTemp.company_id.ToString(), reqId: dataTemp.req_id.ToString());
+                                    GetBillsByTableId(tableId: new Guid(message.table_id.ToString()), companyId: message.company_id.ToString(), reqId: message.req_id.ToString());
                                     break;
                                 case "pay_bills":
-                                    PayBills(dataTemp);
+                                    PayBills(message);
                                     break;
                                 case "split_bills":
-                                    SplitBills(dataTemp);
+                                    SplitBills(message);
                                     break;
                             }
                         }
@@ -358,7 +357,7 @@ namespace LiqpayQRCodesPlugin
             string natsJson = JsonConvert.SerializeObject(natsObject);
             byte[] dataNATS = System.Text.Encoding.UTF8.GetBytes(natsJson);
             natsConnection.Publish(NATS_TOPIC_PREFIX + "." + NATS_COMMON_TOPIC, dataNATS);
-            return JsonConvert.SerializeObject(billsAvailableObject, Formatting.Indented);
+            return billsListJson;
         }
 
         public void PayBills(dynamic data)
