@@ -63,7 +63,6 @@ namespace LiqpayQRCodesPlugin
             TERMINAL = Resto.Front.Api.PluginContext.Operations.GetHostTerminal();
             TERMINALS_GROUP = Resto.Front.Api.PluginContext.Operations.GetHostTerminalsGroup();
 
-            var TERMINALS = Resto.Front.Api.PluginContext.Operations.GetTerminalsGroupPointsOfSale(TERMINALS_GROUP);
 
 
 
@@ -99,8 +98,8 @@ namespace LiqpayQRCodesPlugin
             // Если используются роли, выбираем подходящую
             if (useRoles)
             {
-                var highestRole = operations.GetUser(userCredentials);
-                roleToUse = operations.GetUserRoles(highestRole).First(); // Назначается первая доступная роль
+                var user = operations.GetUser(userCredentials);
+                roleToUse = operations.GetUserRoles(user).First(); // Назначается первая доступная роль
             }
 
             // Открытие персональной смены
@@ -193,8 +192,8 @@ namespace LiqpayQRCodesPlugin
                     natsConnection = natsConnectionFactory.CreateConnection(opts);
 
 
-                    String NATS_TOPIC_COMPANY = $"{NATS_TOPIC_PREFIX}." + liqpayQrCodesHttpClient.composeOCID();               
-                    IAsyncSubscription subscription = natsConnection.SubscribeAsync(NATS_TOPIC_COMPANY);
+                    String topic = $"{NATS_TOPIC_PREFIX}." + liqpayQrCodesHttpClient.composeOCID();               
+                    IAsyncSubscription subscription = natsConnection.SubscribeAsync(topic);
                     
                     subscription.MessageHandler += (sender, msgArgs) =>
                     {
@@ -207,12 +206,12 @@ namespace LiqpayQRCodesPlugin
                             switch (msg.action.ToString())
                             {
                                 case "get_bills":
-                                    Guid tableId1 = new Guid(msg.table_id.ToString()); // Конвертация строки в Guid
+                                    Guid tableId = new Guid(msg.table_id.ToString()); // Конвертация строки в Guid
                                     string companyId = msg.company_id.ToString();
                                     string reqId = msg.req_id.ToString();
                                     
                                     
-                                    GetBillsByTableId(tableId1, companyId, reqId);
+                                    GetBillsByTableId(tableId, companyId, reqId);
                                     break;
 
                                 case "pay_bills":
@@ -278,7 +277,6 @@ namespace LiqpayQRCodesPlugin
 public object GetBillsByTableId(Guid tableId, string companyId, string reqId)
         {
 
-            List<object> billsArray = new List<object>();
             decimal discountAmount;
 
 
@@ -337,16 +335,16 @@ public object GetBillsByTableId(Guid tableId, string companyId, string reqId)
                     orderItemDiscounts.TryGetValue(item.Id, out discountAmount);
 
 
-                        string guide_id = "";
-                        string guide_id_temp = PluginContext.Operations.TryGetPointOfSaleByCookingPlaceType(item.Product.CookingPlaceType)?.Id.ToString();
+                        string receiverId = "";
+                        string pointOfSaleId = PluginContext.Operations.TryGetPointOfSaleByCookingPlaceType(item.Product.CookingPlaceType)?.Id.ToString();
 
 
 
-                    if (guide_id_temp != null) { guide_id = guide_id_temp; };
+                    if (pointOfSaleId != null) { receiverId = pointOfSaleId; };
 
 
 
-                    if (ACTUAL_RECEIVERS.Any(r => r.id.ToString() == guide_id))
+                    if (ACTUAL_RECEIVERS.Any(r => r.id.ToString() == receiverId))
                     {
                         billStack.Add(new
                         {
@@ -356,7 +354,7 @@ public object GetBillsByTableId(Guid tableId, string companyId, string reqId)
                             sum = item.Cost,
                             discount = discountAmount,
                             quantity = (double)item.Amount,
-                            receiver_id = guide_id,
+                            receiver_id = receiverId,
                         });
 
                         // модификаторы тоже добавляем если не передавать в товаре - он не отбивается по комиссии
@@ -369,10 +367,10 @@ public object GetBillsByTableId(Guid tableId, string companyId, string reqId)
                                     name = "+ " + mod.Product.Name,
                                     guid = mod.Id.ToString(),
                                     amount = mod.Price,
-                                    sum = (mod.Price) * mod.Amount,
+                                    sum = mod.Price * mod.Amount,
                                     discount = 0.0M,
                                     quantity = (double)mod.Amount,
-                                    receiver_id = guide_id
+                                    receiver_id = receiverId
                                 });
                             }
 
@@ -385,11 +383,11 @@ public object GetBillsByTableId(Guid tableId, string companyId, string reqId)
 
                 return new
                 {
-                    bill_id = ((IEntity)order).Id.ToString(),
+                    bill_id = order.Id.ToString(),
                     bill_number = order.Number.ToString(),
                     bill_amount_gross = order.FullSum,
                     bill_amount_net = order.ResultSum,
-                    employee_id = (order.Waiter?.Id)?.ToString(),
+                    employee_id = order.Waiter?.Id.ToString(),
                     table_active = true,
                     bill_stack = Enumerable.Reverse(billStack).ToList()
                 };
@@ -411,17 +409,17 @@ public object GetBillsByTableId(Guid tableId, string companyId, string reqId)
 
 
             //отправка сообщения
-                string jsonPart1 = Newtonsoft.Json.JsonConvert.SerializeObject(response, Newtonsoft.Json.Formatting.Indented);
+                string responseJson = Newtonsoft.Json.JsonConvert.SerializeObject(response, Newtonsoft.Json.Formatting.Indented);
 
                 var payload = new Newtonsoft.Json.Linq.JObject
                 {
                     ["type"] = "liqpay_bills_request",
-                    ["data"] = jsonPart1
+                    ["data"] = responseJson
                 };
 
-                string jsonPart2 = Newtonsoft.Json.JsonConvert.SerializeObject(payload);
+                string payloadJson = Newtonsoft.Json.JsonConvert.SerializeObject(payload);
 
-                byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(jsonPart2);
+                byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(payloadJson);
                 natsConnection.Publish($"{NATS_TOPIC_PREFIX}." + NATS_COMMON_TOPIC, byteArray);
 
 
@@ -445,9 +443,9 @@ public object GetBillsByTableId(Guid tableId, string companyId, string reqId)
                 var sourceOrder = PluginContext.Operations.GetOrderById(billId);
 
 
-                IList<IOrder> x = PluginContext.Operations.SplitOrderBetweenCashRegisters(sourceOrder, credentials);
+                IList<IOrder> splitOrders = PluginContext.Operations.SplitOrderBetweenCashRegisters(sourceOrder, credentials);
 
-                foreach (IOrder newOrder in x)
+                foreach (IOrder newOrder in splitOrders)
                 {
                     PayBillWithSingleCookingPlace(newOrder, data);
 
@@ -610,37 +608,31 @@ public object GetBillsByTableId(Guid tableId, string companyId, string reqId)
 
                 PluginContext.Operations.SubmitChanges(editSession, credentials);
 
-                Guid? newOrderBillIdActual = PluginContext.Operations.GetOrders(false, false)
+                Guid? newOrderId = PluginContext.Operations.GetOrders(false, false)
               .Where(o => o.Tables.Contains(table) && o.Id != sourceOrder.Id)
               .OrderByDescending(o => o.OpenTime)
               .FirstOrDefault()?.Id;
-                string requestId = (string)data.req_id;
-                string result = "success";
-                string id_company_in_pos = (string)data.id_company_in_pos;
-                string action = "split_bills";
-                string bill_id_sucsess = Convert.ToString(newOrderBillIdActual);
-                
 
                 var successResponse = new
                 {
-                    req_id = requestId,
-                    result = result,                     
-                    id_company_in_pos = id_company_in_pos,            
-                    action = action,                     
-                    table_id = bill_id_sucsess,                
+                    req_id = (string)data.req_id,
+                    result = "success",
+                    id_company_in_pos = (string)data.id_company_in_pos,
+                    action = "split_bills",
+                    table_id = Convert.ToString(newOrderId),
                 };
 
-                string jsonPart1 = Newtonsoft.Json.JsonConvert.SerializeObject(successResponse, Newtonsoft.Json.Formatting.Indented);
+                string responseJson = Newtonsoft.Json.JsonConvert.SerializeObject(successResponse, Newtonsoft.Json.Formatting.Indented);
 
                 var payload = new Newtonsoft.Json.Linq.JObject
                 {
                     ["type"] = "liqpay_bills_request",
-                    ["data"] = jsonPart1
+                    ["data"] = responseJson
                 };
 
-                string jsonPart2 = Newtonsoft.Json.JsonConvert.SerializeObject(payload);
+                string payloadJson = Newtonsoft.Json.JsonConvert.SerializeObject(payload);
 
-                byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(jsonPart2);
+                byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(payloadJson);
                 natsConnection.Publish($"{NATS_TOPIC_PREFIX}." + NATS_COMMON_TOPIC, byteArray);
 
 
