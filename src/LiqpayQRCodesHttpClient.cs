@@ -338,7 +338,7 @@ namespace LiqpayQRCodesPlugin
 		public string composeCompanyDataRequest()
 		{	
 			var sections = PluginContext.Operations.GetRestaurantSections();
-			var output = sections.Select(section => new
+			var halls = sections.Select(section => new
 			{
 				id = section.Id,
 				name = section.Name,
@@ -386,18 +386,18 @@ namespace LiqpayQRCodesPlugin
 					return Enumerable.Empty<Receiver>();
 				}
 
-				string s_name = parts[0].Trim();
-				string s_okpo = parts[1].Trim();
+				string name = parts[0].Trim();
+				string okpo = parts[1].Trim();
 
-				logOutput += $"\t- name={s_name}, okpo={s_okpo}\n";
-				if (s_okpo.Length == 0 || s_okpo.Count(char.IsDigit) != s_okpo.Length)
+				logOutput += $"\t- name={name}, okpo={okpo}\n";
+				if (okpo.Length == 0 || okpo.Count(char.IsDigit) != okpo.Length)
 				{
 					logOutput += "\t- okpo is NOT digital. Skipped.\n";
 					if (logDetails) PluginContext.Log.Info(logOutput);
 					return Enumerable.Empty<Receiver>();
 				}
 				if (logDetails) PluginContext.Log.Info(logOutput);
-				return new[] { new Receiver(pos.Id, s_name, s_okpo) };
+				return new[] { new Receiver(pos.Id, name, okpo) };
 			}).ToList();
 
 			if (logDetails) pointsOfSaleLogged = true;
@@ -420,7 +420,7 @@ namespace LiqpayQRCodesPlugin
 
 			var data = new
 			{
-				halls = output,
+				halls = halls,
 				receivers = actualReceivers,
 				waiters = waiters,
 			};

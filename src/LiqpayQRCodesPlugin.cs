@@ -395,9 +395,9 @@ namespace LiqpayQRCodesPlugin
                     if (item.CommodityMark == null && item.Product.OuterEconomicActivityNomenclatureCode != null &&
                         item.Product.OuterEconomicActivityNomenclatureCode.IsMarked)
                     {
-                        var s = PluginContext.Operations.CreateEditSession();
-                        s.SkipScanningOrderItemMarkingCode(order, item);
-                        PluginContext.Operations.SubmitChanges(s, creds);
+                        var editSession = PluginContext.Operations.CreateEditSession();
+                        editSession.SkipScanningOrderItemMarkingCode(order, item);
+                        PluginContext.Operations.SubmitChanges(editSession, creds);
                         order = PluginContext.Operations.GetOrderById(order.Id);
                     }
                 }
