@@ -260,14 +260,14 @@ namespace LiqpayQRCodesPlugin
                 .ToList();
 
             // The anonymous property names become the JSON keys.
-            var obj = new
+            var data = new
             {
                 sections = sections,
                 receivers = receivers,
                 waiters = waiters
             };
 
-            return JsonConvert.SerializeObject(obj, Formatting.Indented);
+            return JsonConvert.SerializeObject(data, Formatting.Indented);
         }
 
         public void Dispose()
